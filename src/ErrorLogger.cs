@@ -620,7 +620,7 @@ namespace Gartetix.GartetixX.Log
                     ParameterName = "@message",
                     DbType = System.Data.DbType.String,
                     Size = 4000,
-                    Layout = new Layout2RawLayoutAdapter(new PatternLayout { ConversionPattern = "%message" })
+                    Layout = new Layout2RawLayoutAdapter(new PatternLayout("%message"))
                 });
                 
                 adoNetAppender.AddParameter(new MicroKnights.Logging.AdoNetAppenderParameter
@@ -803,7 +803,7 @@ namespace Gartetix.GartetixX.Log
                         ParameterName = "@message",
                         DbType = DbType.String,
                         Size = 4000,
-                        Layout = new Layout2RawLayoutAdapter(new PatternLayout { ConversionPattern = "%message" })
+                        Layout = new Layout2RawLayoutAdapter(new PatternLayout("%message"))
                     });
 
                     appender.AddParameter(new log4net.Appender.AdoNetAppenderParameter
