@@ -4,16 +4,23 @@ using Gartetix.GartetixX.Log;
 using log4net;
 using log4net.Appender;
 
-// A caller of the library: Example <pool folder> <user id>
+// A caller of the library: Example <pool folder or connection string> <user id>
 class Program
 {
     static void Main(string[] args)
     {
-        string lPoolFolder = args.Length > 0 ? args[0] : "";
-        int lUserId = args.Length > 1 ? int.Parse(args[1]) : 1;
+        string lTarget = args.Length > 0 ? args[0] : "";
+        string lUserId = args.Length > 1 ? args[1] : "1";
 
         ErrorLogger lLogger = ErrorLogger.StaticLogger;
-        lLogger.Init(ErrorLogLevel.Debug, lPoolFolder, lUserId);
+        if (lTarget.Contains("="))
+        {
+            lLogger.InitForGartetixXOnline(ErrorLogLevel.Debug, lTarget, lUserId, true);
+        }
+        else
+        {
+            lLogger.Init(ErrorLogLevel.Debug, lTarget, int.Parse(lUserId));
+        }
 
         lLogger.Log(ErrorLogLevel.Debug, "Example", "a debug message");
         lLogger.Log(ErrorLogLevel.Info, "Example", "an info message");
@@ -24,6 +31,10 @@ class Program
         foreach (FileAppender lAppender in LogManager.GetRepository().GetAppenders().OfType<FileAppender>())
         {
             Console.WriteLine("Log file: " + lAppender.File);
+        }
+        if (lLogger.LoggingTarget != null)
+        {
+            Console.WriteLine("Logged into GartetixLogs of the database " + lLogger.LoggingTarget);
         }
     }
 }
