@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
 using Gartetix.GartetixX.Log;
 using log4net;
 using log4net.Repository.Hierarchy;
@@ -30,10 +33,10 @@ namespace Gartetix.GartetixX.Log.Tests
             _server.Dispose();
         }
 
-        private List<object[]> Query(string aSql)
+        private List<object[]> Query(string aSql, string aConnectionString = null)
         {
             var lRows = new List<object[]>();
-            using (var lConnection = new SqlConnection(_connectionString))
+            using (var lConnection = new SqlConnection(aConnectionString ?? _connectionString))
             using (var lCommand = new SqlCommand(aSql, lConnection))
             {
                 lConnection.Open();
@@ -100,6 +103,36 @@ namespace Gartetix.GartetixX.Log.Tests
             ErrorLogger.Logging_Table_Create_if_not_Exists(_connectionString);
 
             Assert.Equal(new object[] { 1, "kept" }, Query("SELECT [Id], [Message] FROM GartetixLogs").Single());
+        }
+
+        [Fact]
+        public void Init_ForTheConnectionServer_LogsIntoPMLogAtTheConfiguredLevel()
+        {
+            string lConnect = ConfigurationManager.ConnectionStrings["GartetixXConnectionServer_Connectionstring"].ConnectionString;
+            using (new TdsServer(int.Parse(new SqlConnectionStringBuilder(lConnect).DataSource.Split(',')[1]), _folder))
+            {
+                Query(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PMLog.sql")), lConnect);
+                Assembly lConnectionServer = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("GartetixXConnectionServer"), AssemblyBuilderAccess.Run);
+                var lLogger = new ErrorLogger();
+                lLogger.Init(lConnectionServer, "", "web-user");
+                lLogger.Init(lConnectionServer, "", "web-user", "ignored second call");
+                lLogger.Log(ErrorLogLevel.Warn, "Server", "below the configured level");
+                lLogger.Log(ErrorLogLevel.Error, "Server", "stored error", new TimeoutException("too slow"));
+
+                object[] lRow = Query("SELECT [Thread], [LogLevel], [Logger], [Message], [method], [username], [HTTPuser], [Exception] FROM PMLog", lConnect).Single();
+                Assert.NotEqual("", lRow[0]);
+                Assert.Equal(new object[] { "ERROR", "Gartetix.GartetixX.Log.ErrorLogger", "- Class: <Server> - stored error", "Log" }, lRow.Skip(1).Take(4));
+                Assert.Contains(Environment.UserName, (string)lRow[5]);
+                Assert.Equal("(null)", lRow[6]);
+                Assert.Contains("System.TimeoutException: too slow", (string)lRow[7]);
+            }
+        }
+
+        [Fact]
+        public void Init_RefusesAnyAssemblyButTheConnectionServer()
+        {
+            Assert.Throws<NotSupportedException>(() => new ErrorLogger().Init((Assembly)null));
+            Assert.Throws<NotSupportedException>(() => new ErrorLogger().Init(typeof(ErrorLogger).Assembly));
         }
     }
 }
