@@ -320,27 +320,17 @@ namespace SqlServer
             Done(lDone, (byte)((lAffected >= 0 ? DoneCount : 0) | (aInProc ? DoneMore : 0)), 0, Math.Max(lAffected, 0));
         }
 
-        /// <summary>Writes column metadata and rows: integers as int, reals as float, the rest as nvarchar(max).</summary>
+        /// <summary>Writes column metadata and rows: integers as int, everything else as nvarchar(max).</summary>
         private void WriteTable(string[] aNames, List<object[]> aRows)
         {
-            char[] lTypes = aNames.Select((n, i) =>
-                aRows.Select(r => r[i]).Where(v => v != DBNull.Value).DefaultIfEmpty("").All(v => v is long) ? 'i'
-                : aRows.Select(r => r[i]).Where(v => v != DBNull.Value).DefaultIfEmpty("").All(v => v is double) ? 'f' : 's').ToArray();
+            bool[] lIsInt = aNames.Select((n, i) => aRows.Select(r => r[i]).Where(v => v != DBNull.Value).DefaultIfEmpty("").All(v => v is long)).ToArray();
             _out.Write((byte)0x81);
             _out.Write((ushort)aNames.Length);
             for (int i = 0; i < aNames.Length; i++)
             {
                 _out.Write(0);
                 _out.Write((ushort)1);
-                if (lTypes[i] == 's')
-                {
-                    _out.Write(new byte[] { 0xE7, 0xFF, 0xFF });
-                    _out.Write(Collation);
-                }
-                else
-                {
-                    _out.Write(new byte[] { (byte)(lTypes[i] == 'i' ? 0x26 : 0x6D), (byte)(lTypes[i] == 'i' ? 4 : 8) });
-                }
+                _out.Write(lIsInt[i] ? new byte[] { 0x26, 4 } : Concat(new byte[] { 0xE7, 0xFF, 0xFF }, Collation));
                 _out.Write(B(aNames[i]));
             }
             foreach (object[] lRow in aRows)
@@ -348,33 +338,29 @@ namespace SqlServer
                 _out.Write((byte)0xD1);
                 for (int i = 0; i < lRow.Length; i++)
                 {
-                    if (lTypes[i] == 's')
+                    if (lIsInt[i])
                     {
-                        byte[] lText = lRow[i] == DBNull.Value ? null : Encoding.Unicode.GetBytes(Convert.ToString(lRow[i]));
-                        _out.Write(lText == null ? ulong.MaxValue : (ulong)lText.Length);
-                        if (lText != null && lText.Length > 0)
+                        _out.Write((byte)(lRow[i] == DBNull.Value ? 0 : 4));
+                        if (lRow[i] != DBNull.Value)
                         {
-                            _out.Write(lText.Length);
-                            _out.Write(lText);
-                        }
-                        if (lText != null)
-                        {
-                            _out.Write(0);
+                            _out.Write((int)(long)lRow[i]);
                         }
                     }
                     else if (lRow[i] == DBNull.Value)
                     {
-                        _out.Write((byte)0);
-                    }
-                    else if (lTypes[i] == 'i')
-                    {
-                        _out.Write((byte)4);
-                        _out.Write((int)(long)lRow[i]);
+                        _out.Write(ulong.MaxValue);
                     }
                     else
                     {
-                        _out.Write((byte)8);
-                        _out.Write((double)lRow[i]);
+                        // nvarchar(max) goes as one chunk of known length, then the terminator
+                        byte[] lText = Encoding.Unicode.GetBytes(Convert.ToString(lRow[i]));
+                        _out.Write((ulong)lText.Length);
+                        if (lText.Length > 0)
+                        {
+                            _out.Write(lText.Length);
+                            _out.Write(lText);
+                        }
+                        _out.Write(0);
                     }
                 }
             }
