@@ -505,12 +505,10 @@ namespace Gartetix.GartetixX.Log
                     MaxSizeRollBackups = 10,
                     MaximumFileSize = "10MB",
                     RollingStyle = RollingFileAppender.RollingMode.Size,
-                    StaticLogFileName = true
+                    StaticLogFileName = true,
+                    LockingModel = new FileAppender.MinimalLock()
                 };
                 fileAppender.ActivateOptions();
-                // The locking model is assigned after ActivateOptions has already opened the file
-                // with the default model, so it takes effect only for later reopenings.
-                fileAppender.LockingModel = new FileAppender.MinimalLock();
                 lHierarchy.Root.AddAppender(fileAppender);
                 // This Info level is temporary; SetLogLevel below replaces it with the requested
                 // level.

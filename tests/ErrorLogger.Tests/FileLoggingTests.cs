@@ -75,6 +75,23 @@ namespace Gartetix.GartetixX.Log.Tests
         }
 
         [Fact]
+        public void Init_LeavesTheLogFileFreeBetweenWrites()
+        {
+            var lLogger = new ErrorLogger();
+            string lFile = InitIntoPool(lLogger, ErrorLogLevel.Info, 3);
+
+            using (var lWriter = new StreamWriter(new FileStream(lFile, FileMode.Append, FileAccess.Write, FileShare.Read)))
+            {
+                lWriter.WriteLine("written by another process");
+            }
+            lLogger.Log(ErrorLogLevel.Info, "Main", "after the other writer");
+
+            string lText = ReadLog(lFile);
+            Assert.Contains("written by another process", lText);
+            Assert.Contains("after the other writer", lText);
+        }
+
+        [Fact]
         public void Init_WithoutValidUserOrPool_LogsIntoTheTempFolder()
         {
             string lFile = Path.Combine(Path.GetTempPath(), "gartetixX", AppDomain.CurrentDomain.FriendlyName.Replace(".exe", "") + ".log");
