@@ -135,7 +135,7 @@ namespace Gartetix.GartetixX.Log
             try
             {
                 // try to copy a file to the folder                    
-                string lTempfile = Path.Combine(lLogFolder, Path.GetFileName(Path.GetTempFileName()));
+                string lTempfile = Path.Combine(lLogFolder, Path.GetRandomFileName());
                 // Any failure to create or delete the probe file, including a missing folder or
                 // missing rights, counts as not writeable.
                 File.WriteAllBytes(lTempfile, new byte[0]);
@@ -702,8 +702,8 @@ namespace Gartetix.GartetixX.Log
                     {
                         ResourceManager rm = new ResourceManager("Gartetix.GartetixX.ConnectionServer.Properties.Resources", lClientAssembly);
                         // The LogLevel resource takes precedence; the app setting "LogLevel" is
-                        // read only when the resource gives "". A missing resource is logged and
-                        // the code falls through to the app setting.
+                        // read when the resource gives "" or has no LogLevel entry. A missing
+                        // resource is logged and the code falls through to the app setting.
                         lLoggingLevel = rm.GetString("LogLevel");
                     }
                     catch (Exception ex)
@@ -721,7 +721,7 @@ namespace Gartetix.GartetixX.Log
                 if (lClientAssemblyName == "GartetixXConnectionServer")
                 {
                     string lCreateTable = System.Configuration.ConfigurationManager.AppSettings["PM70CreateTable"];
-                    if (lLoggingLevel == "")
+                    if (string.IsNullOrEmpty(lLoggingLevel))
                     {
                         lLoggingLevel = System.Configuration.ConfigurationManager.AppSettings["LogLevel"];
                     }
@@ -980,8 +980,11 @@ namespace Gartetix.GartetixX.Log
                 Log(ErrorLogLevel.Info, null, "Primary monitor resolution: " + SystemInformation.PrimaryMonitorSize);
 
                 // getProcessor name
-                object lProcessorName = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0\").GetValue("ProcessorNameString");
-                Log(ErrorLogLevel.Info, null, "ProcessorName: " + (lProcessorName != null ? lProcessorName.ToString() : null));
+                using (RegistryKey lProcessorKey = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0\"))
+                {
+                    object lProcessorName = lProcessorKey.GetValue("ProcessorNameString");
+                    Log(ErrorLogLevel.Info, null, "ProcessorName: " + (lProcessorName != null ? lProcessorName.ToString() : null));
+                }
             }
             catch (Exception ex)
             {
