@@ -158,8 +158,6 @@ namespace Gartetix.GartetixX.Log
         /// <returns>A string containing the log message.</returns>
         private static string BuildLogMessage(object sender, object message)
         {
-            string tmpstring = "";
-
             // build logger name
             string lLogger = "null";
             // A string sender is used as the logger name as it is; an object sender gives its
@@ -176,8 +174,7 @@ namespace Gartetix.GartetixX.Log
             string lMessage = message.ToString();
 
             // Example: sender "Main" with message "x" gives "- Class: <Main> - x".
-            tmpstring = "- " + "Class: " + "<" + lLogger + ">" + " - " + lMessage;
-            return tmpstring;
+            return "- Class: <" + lLogger + "> - " + lMessage;
         }
 
         /// <summary>
@@ -574,7 +571,7 @@ namespace Gartetix.GartetixX.Log
                     BufferSize = 1,
                     Threshold = log4net.Core.Level.Info,
                     ConnectionType = typeof(System.Data.SqlClient.SqlConnection).AssemblyQualifiedName,
-                    CommandText = $"INSERT INTO {"GartetixLogs"} ([Date], [Thread], [LogLevel], [Logger], [Message], [Exception], [UserID]) VALUES (@log_date, @thread, @log_level, " + lLoggerName + $", @message, @exception, '{aUserId?.Replace("'", "''")}')",
+                    CommandText = $"INSERT INTO GartetixLogs ([Date], [Thread], [LogLevel], [Logger], [Message], [Exception], [UserID]) VALUES (@log_date, @thread, @log_level, " + lLoggerName + $", @message, @exception, '{aUserId?.Replace("'", "''")}')",
                    
                 };
                 
